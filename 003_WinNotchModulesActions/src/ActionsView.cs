@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace WinNotch.Modules.Actions;
+
+public partial class ActionsView : UserControl
+{
+    public ActionsView()
+    {
+        // Builds the content declared in ActionsView.xaml, which defines no children.
+        InitializeComponent();
+    }
+}
