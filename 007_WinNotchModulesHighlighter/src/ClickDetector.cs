@@ -3,6 +3,8 @@ using System.Collections.Generic;
 
 namespace WinNotch.Modules.Highlighter;
 
+public enum ClickKind { Left, Right }
+
 /// <summary>Erkennt Klick-Flanken in einem Poll-Takt, ohne System-Hooks.</summary>
 public sealed class ClickDetector
 {

@@ -14,7 +14,6 @@ using WinNotch.Core.Ui;
 namespace WinNotch.Modules.Highlighter;
 
 public enum HighlightStyle { Ring, Glow, Spotlight }
-public enum ClickKind { Left, Right }
 
 // ---- ViewModel ------------------------------------------------------------
 

@@ -2,10 +2,6 @@ using System.Windows.Media;
 
 namespace WinNotch.Modules.Highlighter;
 
-public enum HighlightStyle { Ring, Spotlight, Glow }
-
-public enum ClickKind { Left, Right }
-
 /// <summary>Optik der Cursor-Hervorhebung.</summary>
 public sealed record HighlighterLook(HighlightStyle Style, Color Color, double Radius, bool Clicks, bool HideWhenIdle, double Dim)
 {

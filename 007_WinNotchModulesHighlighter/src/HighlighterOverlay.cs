@@ -108,7 +108,7 @@ internal sealed class HighlighterOverlay : IDisposable
     private void OnFrame(object? sender, EventArgs e)
     {
         POINT pt = default;
-        if (_halo == null || !GetCursorPos(ref pt)) return;
+        if (_halo == null || !GetCursorPos(out pt)) return;
         var now = DateTime.UtcNow;
         // A fresh overlay has _lastX/_lastY at int.MinValue, so the first frame always counts as a
         // move and punches the hole and places the halo.
