@@ -68,6 +68,8 @@ public sealed partial class ActionsViewModel : ObservableObject
 
     private void Ask(PowerAction a, string title, string text, string button, bool countdown)
     {
+        // Stops an earlier countdown, so its old deadline cannot confirm the new question.
+        _countdown.Stop();
         _pending = a;
         ConfirmTitle = title;
         ConfirmText = text;

@@ -9,7 +9,7 @@ using System.Text.RegularExpressions;
 namespace WinNotch.Modules.Clipboard;
 
 /// <summary>Was für ein Kopier-Inhalt liegt vor — bestimmt Symbol, Vorschau und Einfüge-Verhalten.</summary>
-public enum ClipKind { Text, Link, Color, Image, Files }
+public enum ClipKind { Text, Link, Color, Image, Files, Mail }
 
 /// <summary>Ein Zwischenablage-Eintrag. Inhalt als Text-Variante bzw. als Bilddatei.</summary>
 public sealed record ClipEntry

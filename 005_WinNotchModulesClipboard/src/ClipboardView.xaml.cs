@@ -81,4 +81,12 @@ public partial class ClipboardView : UserControl
     private void Menu_Files(object sender, RoutedEventArgs e) => _vm.ShowFilesCommand.Execute(Item(sender));
     private void Menu_Pin(object sender, RoutedEventArgs e) => _vm.TogglePinCommand.Execute(Item(sender));
     private void Menu_Remove(object sender, RoutedEventArgs e) => _vm.RemoveCommand.Execute(Item(sender));
+
+    /// <summary>Klick wählt die Karte, Doppelklick fügt sie ein.</summary>
+    private void Card_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+    {
+        if (Item(sender) is not { } item) return;
+        _vm.Selected = item;
+        if (e.ClickCount == 2) _vm.PasteCommand.Execute(item);
+    }
 }

@@ -210,7 +210,8 @@ public sealed class PomodoroModule : INotchModule, IVisibilityAware, IWidgetProv
         // = 2.75 filled dots; otherwise only whole rounds count.
         _activity.DotsFilled = s.Phase == PomodoroPhase.Focus && !s.AwaitingConfirmation
             ? s.Round - 1 + (1.0 - _engine.RemainingFraction)
-            : s.Round;
+            // A focus awaiting confirmation has not begun: the round already advanced after the break.
+            : s.Phase == PomodoroPhase.Focus ? s.Round - 1 : s.Round;
         _activity.Glyph = s.State == TimerState.Paused ? "\uE769" : s.Phase == PomodoroPhase.Focus ? FocusGlyph : "\uE706";
         _activity.Pulse = s.AwaitingConfirmation;
         // The activity object is shared and mutated in place; it is registered once and later

@@ -10,6 +10,8 @@ using Windows.Media.Ocr;
 using Windows.Storage.Streams;
 using WinNotch.Core;
 using WinNotch.Core.Interop;
+using BitmapDecoder = Windows.Graphics.Imaging.BitmapDecoder;
+using BitmapFrame = System.Windows.Media.Imaging.BitmapFrame;
 
 namespace WinNotch.Modules.Screenshot;
 
@@ -30,7 +32,8 @@ public sealed class ScreenshotModule : INotchModule, IWidgetProvider
     {
         _ctx = context;
         _vm = new ScreenshotViewModel(this);
-        foreach (var c in context.Settings.Get<List<string>>("colors", new List<string>()))
+        // The list is stored newest-first and AddSwatch inserts at the front, so it is replayed from the end.
+        foreach (var c in Enumerable.Reverse(context.Settings.Get<List<string>>("colors", new List<string>())))
             AddSwatch(c, save: false);
         context.Hotkeys.Register("screenshot.region", "Screenshot: Bereich", "Ctrl+Shift+S", () => CaptureRegion());
         context.Hotkeys.Register("screenshot.ocr", "Text am Bildschirm erkennen", "Ctrl+Shift+T", () => _ = RecognizeTextAsync());
@@ -133,7 +136,7 @@ public sealed class ScreenshotModule : INotchModule, IWidgetProvider
                 return;
             }
             TrySetClipboard(() => Clipboard.SetText(text));
-            string shortText = text.Replace('\n', ' ');
+            string shortText = text.Replace(Environment.NewLine, " ");
             Notify("Text in der Zwischenablage",
                 shortText.Length > 80 ? shortText[..80] + " …" : shortText, "\uE8D2", Palette.Blue);
         }

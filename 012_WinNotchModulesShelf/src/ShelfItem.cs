@@ -4,6 +4,8 @@ using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace WinNotch.Modules.Shelf;
 
+public enum ShelfKind { File, Folder, Link, Text }
+
 /// <summary>
 /// Ein Eintrag der Ablage: eine Datei bzw. ein Ordner
 /// (<see cref="Path"/>), eine Verknüpfung (<see cref="ShelfKind.Link"/>)

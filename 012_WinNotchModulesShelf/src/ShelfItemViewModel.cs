@@ -19,7 +19,7 @@ public sealed partial class ShelfItemViewModel : ObservableObject
     /// Files and folders show their path, text items their text, otherwise an empty string.
     /// </summary>
     public string Tooltip => Item.Path ?? Item.Text ?? "";
-    public bool IsText => Item.Kind is ShelfKind.Text or ShelfKind.Snippet;
+    public bool IsText => Item.Kind is ShelfKind.Text or ShelfKind.Link;
 
     /// <summary>Segoe MDL2-Glyphe je Art des Eintrags.</summary>
     public string Glyph => Item.Kind switch

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
+using System.Diagnostics;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -11,10 +12,9 @@ using System.Windows.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using WinNotch.Core;
+using WinNotch.Modules.Launcher;
 
 namespace WinNotch.Modules.Shelf;
-
-public enum ShelfKind { File, Folder, Link, Text }
 
 public enum DropZone { None, Shelf, Share, Launcher }
 
@@ -256,4 +256,280 @@ public sealed partial class ShelfViewModel : ObservableObject
     [RelayCommand] private void RemoveSelection() => _module.Remove(Selection.Select(i => i.Item).ToList());
     [RelayCommand] private void Paste() => _module.PasteFromClipboard();
     [RelayCommand] private void OpenPanel() => _module.OpenPanel();
+}
+
+/// <summary>
+/// Die Ablage: parkt Dateien, Ordner, Links und Texte, gibt sie per Ziehen, Kopieren oder Teilen
+/// weiter und reicht Drops an den Starter. Die Einträge überleben Neustarts (shelf.items.json).
+/// </summary>
+public sealed class ShelfModule : INotchModule, IWidgetProvider, IVisibilityAware
+{
+    private const string UrlFormat = "UniformResourceLocatorW";
+    private readonly ShareService _share = new();
+    private IModuleContext _ctx = null!;
+    private ShelfViewModel _vm = null!;
+
+    /// <summary>
+    /// Set when a drop lands on the shelf itself. CreateData clears it before every drag-out, so a
+    /// tile dragged back onto the shelf counts as kept, not as handed over.
+    /// </summary>
+    private bool _backOnShelf;
+
+    public string Id => "shelf";
+    public string DisplayName => "Ablage";
+    public string IconGlyph => "\uE7B8";
+    public int DefaultOrder => 40;
+
+    /// <summary>The launcher module, when the app loaded one (drop zone "Starten").</summary>
+    private LauncherModule? Launcher => _ctx.Host.Modules.OfType<LauncherModule>().FirstOrDefault();
+
+    public Task InitializeAsync(IModuleContext context, CancellationToken ct)
+    {
+        _ctx = context;
+        _vm = new ShelfViewModel(this);
+        foreach (var item in context.Settings.LoadData<List<ShelfItem>>("items") ?? new())
+            Add(item);
+        _vm.UpdateSummary();
+        context.Hotkeys.Register("shelf.open", "Ablage öffnen", "Ctrl+Alt+D", OpenPanel);
+        return Task.CompletedTask;
+    }
+
+    public Task ShutdownAsync() => Task.CompletedTask;
+
+    public FrameworkElement? CreateExpandedView()
+    {
+        _vm.LauncherAvailable = Launcher is not null;
+        return new ShelfView(_vm, this);
+    }
+
+    public FrameworkElement? CreateDashboardTile() => null;
+
+    public FrameworkElement? CreateSettingsView() => null;
+
+    public IEnumerable<WidgetDescriptor> Widgets =>
+    [
+        new("shelf", "Ablage", "\uE7B8", [WidgetSize.Small, WidgetSize.Medium, WidgetSize.Large]),
+    ];
+
+    public FrameworkElement? CreateWidget(string widgetId, WidgetSize size) => new ShelfWidget(_vm, this, size);
+
+    /// <summary>Files may have been moved or deleted while the notch was closed.</summary>
+    public void OnShown()
+    {
+        foreach (var i in _vm.Items) i.Refresh();
+    }
+
+    public void OnHidden() { }
+
+    /// <summary>Files, URLs or text. Runs on every DragOver: cheap, and never throws.</summary>
+    public static bool CanAccept(IDataObject data)
+    {
+        try
+        {
+            return data.GetDataPresent(DataFormats.FileDrop) || data.GetDataPresent(UrlFormat)
+                || data.GetDataPresent(DataFormats.UnicodeText);
+        }
+        catch
+        {
+            return false;
+        }
+    }
+
+    public void Drop(IDataObject data, DropZone zone)
+    {
+        try
+        {
+            switch (zone)
+            {
+                case DropZone.Share:
+                    Share(ItemsFrom(data));
+                    break;
+                case DropZone.Launcher:
+                    if (Launcher is { } launcher)
+                    {
+                        launcher.AddFromDrop(data);
+                        _vm.Status = "An den Starter übergeben";
+                    }
+                    break;
+                default:
+                    _backOnShelf = true;
+                    var added = 0;
+                    foreach (var item in ItemsFrom(data))
+                    {
+                        if (_vm.Items.Any(i => i.Item.SameAs(item))) continue;
+                        Add(item);
+                        added++;
+                    }
+                    Save();
+                    _vm.Status = added switch
+                    {
+                        0 => "Schon in der Ablage",
+                        1 => "1 Eintrag abgelegt",
+                        _ => $"{added} Einträge abgelegt",
+                    };
+                    break;
+            }
+        }
+        catch (Exception ex)
+        {
+            // Data from other apps can fail to render.
+            _ctx.Logger.Warn("Ablegen fehlgeschlagen", ex);
+            _vm.Status = "Ablegen fehlgeschlagen";
+        }
+    }
+
+    /// <summary>Files and folders from a file drop, else one link or text entry.</summary>
+    private static List<ShelfItem> ItemsFrom(IDataObject data)
+    {
+        var items = new List<ShelfItem>();
+        if (data.GetData(DataFormats.FileDrop) is string[] paths)
+        {
+            items.AddRange(paths.Select(p => ShelfItem.ForPath(p)));
+            return items;
+        }
+        // The URL format is UTF-16 and NUL-terminated.
+        var text = data.GetData(UrlFormat) switch
+        {
+            MemoryStream ms => System.Text.Encoding.Unicode.GetString(ms.ToArray()).Split('\0')[0],
+            string s => s,
+            _ => data.GetData(DataFormats.UnicodeText) as string,
+        };
+        if (!string.IsNullOrWhiteSpace(text)) items.Add(ShelfItem.ForText(text));
+        return items;
+    }
+
+    /// <summary>A file drop list for existing files and folders, plus links and texts as text.</summary>
+    public DataObject CreateData(IReadOnlyList<ShelfItem> items)
+    {
+        _backOnShelf = false;
+        var data = new DataObject();
+        var paths = items.Where(i => i.Kind is ShelfKind.File or ShelfKind.Folder && i.Exists)
+                         .Select(i => i.Path!).ToArray();
+        if (paths.Length > 0) data.SetData(DataFormats.FileDrop, paths);
+        var texts = items.Where(i => i.Kind is ShelfKind.Link or ShelfKind.Text).Select(i => i.Text!).ToList();
+        if (texts.Count > 0) data.SetText(string.Join(Environment.NewLine, texts));
+        return data;
+    }
+
+    /// <summary>Items another app accepted leave the shelf.</summary>
+    public void Handed(IReadOnlyList<ShelfItem> items)
+    {
+        if (_backOnShelf)
+        {
+            _backOnShelf = false;
+            return;
+        }
+        Remove(items);
+    }
+
+    public void Open(ShelfItem item)
+    {
+        // Plain text has nothing to open.
+        if (item.Kind == ShelfKind.Text) return;
+        try
+        {
+            Process.Start(new ProcessStartInfo((item.Path ?? item.Text)!) { UseShellExecute = true });
+        }
+        catch (Exception ex)
+        {
+            _ctx.Logger.Warn($"Öffnen fehlgeschlagen: {item.Name}", ex);
+            _vm.Status = "Öffnen fehlgeschlagen";
+        }
+    }
+
+    /// <summary>Shows a file or folder selected in Explorer.</summary>
+    public void Reveal(ShelfItem item)
+    {
+        if (item.Kind is not (ShelfKind.File or ShelfKind.Folder)) return;
+        try
+        {
+            Process.Start("explorer.exe", $"/select,\"{item.Path}\"");
+        }
+        catch (Exception ex)
+        {
+            _ctx.Logger.Warn($"Im Ordner zeigen fehlgeschlagen: {item.Path}", ex);
+        }
+    }
+
+    /// <summary>Removes the entries; an owned copy in the shelf folder is deleted with it.</summary>
+    public void Remove(IReadOnlyList<ShelfItem> items)
+    {
+        foreach (var item in items)
+        {
+            var vm = _vm.Items.FirstOrDefault(i => i.Id == item.Id);
+            if (vm is null) continue;
+            _vm.Items.Remove(vm);
+            if (!item.Owned) continue;
+            try
+            {
+                if (item.Kind == ShelfKind.Folder) Directory.Delete(item.Path!, recursive: true);
+                else File.Delete(item.Path!);
+            }
+            catch (Exception ex)
+            {
+                _ctx.Logger.Warn($"Kopie nicht gelöscht: {item.Path}", ex);
+            }
+        }
+        Save();
+    }
+
+    public void Share(IReadOnlyList<ShelfItem> items)
+    {
+        if (!_share.Share(items, m => _ctx.Logger.Warn(m)))
+            _vm.Status = items.Count == 0 ? "Nichts zum Teilen" : "Teilen nicht möglich";
+    }
+
+    public void Copy(IReadOnlyList<ShelfItem> items)
+    {
+        if (items.Count == 0) return;
+        try
+        {
+            Clipboard.SetDataObject(CreateData(items), copy: true);
+            _vm.Status = items.Count == 1 ? "Kopiert" : $"{items.Count} Einträge kopiert";
+        }
+        catch (Exception ex)
+        {
+            // The clipboard may be held by another app.
+            _ctx.Logger.Warn("Kopieren fehlgeschlagen", ex);
+            _vm.Status = "Kopieren fehlgeschlagen";
+        }
+    }
+
+    public void PasteFromClipboard()
+    {
+        try
+        {
+            var data = Clipboard.GetDataObject();
+            if (data is not null && CanAccept(data)) Drop(data, DropZone.Shelf);
+            else _vm.Status = "Nichts zum Einfügen";
+        }
+        catch (Exception ex)
+        {
+            _ctx.Logger.Warn("Einfügen fehlgeschlagen", ex);
+            _vm.Status = "Einfügen fehlgeschlagen";
+        }
+    }
+
+    public void OpenPanel() => _ctx.Host.ShowModule(Id, userRequest: true);
+
+    private void Add(ShelfItem item)
+    {
+        var vm = new ShelfItemViewModel(item);
+        _vm.Items.Add(vm);
+        LoadIcon(vm);
+    }
+
+    /// <summary>Shell icon off the UI thread; links and texts keep their glyph.</summary>
+    private static async void LoadIcon(ShelfItemViewModel vm)
+    {
+        if (vm.Item.Kind is not (ShelfKind.File or ShelfKind.Folder) || vm.Missing) return;
+        var path = vm.Item.Path!;
+        vm.Icon = await Task.Run(() => ShellIcon.For(path));
+    }
+
+    private void Save()
+    {
+        _ctx.Settings.SaveData("items", _vm.Items.Select(i => i.Item).ToList());
+        _vm.UpdateSummary();
+    }
 }

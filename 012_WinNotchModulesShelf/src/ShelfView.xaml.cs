@@ -52,7 +52,8 @@ public partial class ShelfView
         DragAll.PreviewMouseLeftButtonDown += (_, e) => { _downAt = e.GetPosition(this); _downItem = null; };
         DragAll.PreviewMouseMove += (_, e) =>
         {
-            if (e.LeftButton == MouseButtonState.Pressed && Moved(e)) StartDragOut(_vm.Selection);
+            // Only a press on empty space drags the selection; a pressed tile drags itself.
+            if (_downItem is null && e.LeftButton == MouseButtonState.Pressed && Moved(e)) StartDragOut(_vm.Selection);
         };
 
         PreviewKeyDown += (_, e) =>

@@ -1,6 +1,3 @@
-using System.Windows;
-using System.Windows.Controls;
-
 namespace WinNotch.Modules.SystemInfo;
 
 public sealed partial class ProcessRow : CommunityToolkit.Mvvm.ComponentModel.ObservableObject

@@ -181,7 +181,7 @@ public sealed class TimerStopwatchModule : INotchModule, IVisibilityAware, IWidg
         if (watch is not null)
         {
             _stopwatchActivity.Label = watch.Name;
-            _stopwatchActivity.Value = StopwatchEngine.Format(_stopwatches.Elapsed(watch.Id), fraction: 1);
+            _stopwatchActivity.Value = StopwatchEngine.Format(_stopwatches.Elapsed(watch.Id), false, 1);
             if (store.Get(_stopwatchActivity.Id) is null)
             {
                 store.Set(_stopwatchActivity);
@@ -274,10 +274,10 @@ public sealed class TimerStopwatchModule : INotchModule, IVisibilityAware, IWidg
                 }
                 break;
 
-            default: // Notice
+            default: // SoundAndMessage
                 // The default branch also catches end actions not listed above; these never get
                 // the looping alarm.
-                var loopSound = t.EndAction == TimerEndAction.Notice && !late;
+                var loopSound = t.EndAction == TimerEndAction.SoundAndMessage && !late;
                 _ctx.Notifications.Show(new NotchNotification
                 {
                     Title = title,

@@ -8,7 +8,7 @@ public partial class TimerTile : UserControl
     public TimerTile(TimerViewModel vm)
     {
         InitializeComponent();
-        // The tile binds to Countdowns[1] of this shared view model.
+        // The tile binds to Timers[0], the first timer of this shared view model.
         DataContext = vm;
     }
 }

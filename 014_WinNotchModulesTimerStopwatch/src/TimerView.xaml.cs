@@ -12,12 +12,12 @@ public partial class TimerView : UserControl
         DataContext = vm;
 
         // Scroll wheel over the minute / second values stages that segment's time.
-        DraftMin.MouseWheel += (_, e) => { vm.WheelDraft(byMinute: true, e.Delta); e.Handled = true; };
+        DraftMin.MouseWheel += (_, e) => { vm.WheelDraft(minutes: true, e.Delta); e.Handled = true; };
         // Marking the wheel handled stops it from bubbling further.
-        DraftSec.MouseWheel += (_, e) => { vm.WheelDraft(byMinute: false, e.Delta); e.Handled = true; };
+        DraftSec.MouseWheel += (_, e) => { vm.WheelDraft(minutes: false, e.Delta); e.Handled = true; };
 
         // Focus is queued at Input priority so it runs after pending layout, letting InputBox take
-        // focus once ShowTextInput shows it.
+        // focus once input mode (CreationDraft) shows it.
         vm.FocusInputRequested += (_, _) => Dispatcher.BeginInvoke(() =>
         {
             InputBox.Focus();

@@ -98,6 +98,10 @@ public sealed partial class TimerViewModel : ObservableObject
     [ObservableProperty] private TimerItemViewModel? _selectedTimer;
     [ObservableProperty] private bool _hasTimer;
 
+    /// <summary>Eingabemodus: kein Timer gewählt (Sollfeld hervorgehoben, Texteingabe sichtbar).</summary>
+    public bool CreationDraft => !HasTimer;
+    partial void OnHasTimerChanged(bool value) => OnPropertyChanged(nameof(CreationDraft));
+
     /// <summary>1–3 Reiter für Stoppuhr 1–3 (Tab 1 im Timer-Bereich).</summary>
     public ObservableCollection<StopwatchChipViewModel> Stopwatches { get; } = [];
 
@@ -316,9 +320,9 @@ public sealed partial class TimerViewModel : ObservableObject
         foreach (var t in Timers) t.IsSelected = t == SelectedTimer;
         HasTimer = SelectedTimer is not null;
 
-        TimerCountText = model.Count == 0
+        TimerCountText = _timers.ActiveCount == 0
             ? "Keine laufenden Timer"
-            : $"{model.Count} von 5";
+            : $"{_timers.ActiveCount} von 5";
 
         if (SelectedTimer is not null && _timers.Get(SelectedTimer.Id) is { } selected
             && selected.EndAction != EndAction)

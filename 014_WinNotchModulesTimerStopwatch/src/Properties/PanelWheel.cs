@@ -1,0 +1,28 @@
+using System.Windows;
+using System.Windows.Input;
+
+namespace WinNotch.Modules.TimerStopwatch.Properties;
+
+/// <summary>Attached <c>Send</c>: the mouse wheel runs the command with its delta.</summary>
+public static class PanelWheel
+{
+    public static readonly DependencyProperty SendProperty = DependencyProperty.RegisterAttached(
+        "Send", typeof(ICommand), typeof(PanelWheel), new PropertyMetadata(null, OnSendChanged));
+
+    public static ICommand? GetSend(DependencyObject d) => (ICommand?)d.GetValue(SendProperty);
+    public static void SetSend(DependencyObject d, ICommand? value) => d.SetValue(SendProperty, value);
+
+    private static void OnSendChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+    {
+        if (d is not UIElement element) return;
+        element.MouseWheel -= OnMouseWheel;
+        if (e.NewValue is not null) element.MouseWheel += OnMouseWheel;
+    }
+
+    private static void OnMouseWheel(object sender, MouseWheelEventArgs e)
+    {
+        if (GetSend((DependencyObject)sender) is not { } command) return;
+        if (command.CanExecute(e.Delta)) command.Execute(e.Delta);
+        e.Handled = true;
+    }
+}
