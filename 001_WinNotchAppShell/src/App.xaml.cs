@@ -43,6 +43,7 @@ public partial class App : Application
         new Modules.Ambient.AmbientModule(),
         new Modules.Clipboard.ClipboardModule(),
         new Modules.Launcher.LauncherModule(),
+        new Modules.Media.MediaModule(),
         new Modules.Shelf.ShelfModule(),
     ];
 

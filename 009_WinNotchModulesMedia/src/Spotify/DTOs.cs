@@ -7,6 +7,7 @@ namespace WinNotch.Modules.Media.Spotify;
 /// </summary>
 public sealed record SpotifyTrack(
     string Id,
+    string Uri,
     string Name,
     string Artist,
     string? Album,
@@ -36,3 +37,10 @@ public sealed record SpotifyPlayback(
 );
 
 public sealed record SpotifyUser(string Name, bool Premium);
+
+public sealed record SpotifyPlaylist(string Id, string Uri, string Name, string Owner, string? ImageUrl, int Tracks);
+
+/// <summary>
+/// ExpiresUtc liegt etwas vor dem echten Ablauf, damit rechtzeitig erneuert wird.
+/// </summary>
+public sealed record SpotifyTokens(string AccessToken, string RefreshToken, DateTimeOffset ExpiresUtc);

@@ -118,21 +118,24 @@ public sealed partial class SpotifyViewModel : ObservableObject
         var upcoming = await _client.GetQueueAsync();
         Queue.Clear();
         int pos = 1;
-        foreach (var t in upcoming) Queue.Add(new TrackItem(t, position: pos++));
+        foreach (var t in upcoming) Queue.Add(new TrackItem(t, index: pos++));
     });
 
     [RelayCommand]
-    public Task LoadDevices() => RunAsync(async () =>
+    public async Task LoadDevices()
     {
-        var devices = await _client.GetDevicesAsync();
-        Devices.Clear();
-        // The active device sorts first. OrderByDescending is stable, so the remaining devices
-        // keep the order the service returned.
-        foreach (var d in devices.OrderByDescending(d => d.IsActive)) Devices.Add(new DeviceItem(d));
-        // This status is set inside the call, but RunAsync then overwrites it with an empty
-        // okStatus after success.
-        if (Devices.Count == 0) Status = "Kein Gerät gefunden – Spotify auf PC, Handy oder Lautsprecher öffnen.";
-    });
+        var none = false;
+        await RunAsync(async () =>
+        {
+            var devices = await _client.GetDevicesAsync();
+            Devices.Clear();
+            // The active device sorts first. OrderByDescending is stable, so the remaining devices
+            // keep the order the service returned.
+            foreach (var d in devices.OrderByDescending(d => d.IsActive)) Devices.Add(new DeviceItem(d));
+            none = Devices.Count == 0;
+        });
+        if (none) Status = "Kein Gerät gefunden – Spotify auf PC, Handy oder Lautsprecher öffnen.";
+    }
 
     private PlaylistItem Mark(PlaylistItem p)
     {
@@ -174,7 +177,7 @@ public sealed partial class SpotifyViewModel : ObservableObject
     [RelayCommand]
     private Task Transfer(DeviceItem? d) => d is null ? Task.CompletedTask : RunAsync(async () =>
     {
-        await _client.TransferAsync(d.Device.Id);
+        await _client.TransferAsync(d.Device.Id, play: true);
         // A short pause before reloading devices, so the list can reflect the device that just
         // became active.
         await Task.Delay(600);

@@ -20,8 +20,8 @@ public sealed class TrackItem : ObservableObject
     public int Index { get; }
 
     public string Name => Track.Name;
-    public string Artists => Track.Artists;
-    public string? ImageUrl => Track.ImageUrl;
+    public string Artists => Track.Artist;
+    public string? ImageUrl => Track.AlbumImageUrl;
     /// <summary>
     /// Durations under an hour show total minutes and two-digit seconds, e.g. 3:07. From one hour
     /// up, the h:mm:ss pattern applies, e.g. 1:02:05.
