@@ -60,7 +60,6 @@ public partial class App : Application
         _modules.AddRange(CreateModules().OrderBy(m => m.DefaultOrder));
 
         _notch = new NotchWindow(_modules, _activities, _notifications);
-        _notifications.Shown += () => { if (_notch.IsVisible) _notch.Activate(); };
         _notch.Show();
         _notch.SetCaptureVisible(!_shell.Get("captureHidden", true));
         _hotkeys.Register("notch.toggle", "Notch öffnen/schliessen", "Ctrl+Alt+N", _notch.Toggle);

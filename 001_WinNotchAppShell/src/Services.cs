@@ -57,9 +57,6 @@ public sealed class NotificationService : INotificationService
 
     public ObservableCollection<NotchNotification> Banners { get; } = new();
 
-    /// <summary>Läuft bei jedem neuen Banner, damit die Notch es zeigt.</summary>
-    public event Action? Shown;
-
     public void Show(NotchNotification n)
     {
         Banners.Add(n);
@@ -76,7 +73,6 @@ public sealed class NotificationService : INotificationService
             }));
         }
         _timers[n] = timers;
-        Shown?.Invoke();
     }
 
     public void Dismiss(NotchNotification n)
