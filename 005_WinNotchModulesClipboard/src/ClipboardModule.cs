@@ -25,6 +25,8 @@ public sealed class ClipboardModule : INotchModule, IWidgetProvider, IVisibility
 
     private IModuleContext _ctx = null!;
     private ClipboardViewModel _vm = null!;
+    // One view for the module's life: the view subscribes to the view model and never lets go.
+    private ClipboardView? _view;
     private readonly ClipboardWatcher _watcher = new();
     // Sequence number after our own write, so writing an entry back is not recorded again.
     private uint _ownWrite;
@@ -78,7 +80,7 @@ public sealed class ClipboardModule : INotchModule, IWidgetProvider, IVisibility
         return Task.CompletedTask;
     }
 
-    public FrameworkElement? CreateExpandedView() => new ClipboardView(_vm);
+    public FrameworkElement? CreateExpandedView() => _view ??= new ClipboardView(_vm);
 
     public FrameworkElement? CreateDashboardTile() => null;
 

@@ -13,6 +13,8 @@ namespace WinNotch.Modules.Launcher
     public sealed class LauncherModule : INotchModule, IWidgetProvider
     {
         private LauncherViewModel _vm = null!;
+        // One view for the module's life: the view subscribes to the view model and never lets go.
+        private LauncherView? _view;
 
         public string Id => "launcher";
         public string DisplayName => "Starter";
@@ -30,7 +32,7 @@ namespace WinNotch.Modules.Launcher
         /// <summary>Opening the panel puts the keyboard into the search box.</summary>
         public FrameworkElement? CreateExpandedView()
         {
-            var view = new LauncherView(_vm);
+            var view = _view ??= new LauncherView(_vm);
             _vm.RequestSearchFocus();
             return view;
         }

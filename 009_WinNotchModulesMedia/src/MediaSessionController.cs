@@ -73,7 +73,12 @@ public sealed class MediaSessionController : IMediaController, IDisposable
 
     // MARK: - Sitzungen
 
-    private void Post(Action action) => _ui.BeginInvoke(action);
+    /// <summary>Eine Sitzung kann beim Lesen schon weg sein; das darf die App nicht beenden.</summary>
+    private void Post(Action action) => _ui.BeginInvoke(() =>
+    {
+        try { action(); }
+        catch (Exception e) { _log.Warn("Mediensitzung nicht lesbar", e); }
+    });
 
     private void RefreshSessions()
     {

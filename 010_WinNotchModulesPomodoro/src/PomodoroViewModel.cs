@@ -31,7 +31,6 @@ public sealed partial class PomodoroViewModel : ObservableObject
     [ObservableProperty] private Color _phaseColor;
     [ObservableProperty] private string _toggleLabel = "";
     [ObservableProperty] private bool _isActive;
-    [ObservableProperty] private bool _isRunning;
     [ObservableProperty] private bool _isAwaiting;
 
     // Statistik, von UpdateStats gesetzt.
@@ -121,7 +120,6 @@ public sealed partial class PomodoroViewModel : ObservableObject
     {
         var s = _engine.Session;
         IsActive = s is not null;
-        IsRunning = s?.State == TimerState.Running;
         IsAwaiting = s?.AwaitingConfirmation == true;
         if (s is null)
         {

@@ -268,6 +268,8 @@ public sealed class ShelfModule : INotchModule, IWidgetProvider, IVisibilityAwar
     private readonly ShareService _share = new();
     private IModuleContext _ctx = null!;
     private ShelfViewModel _vm = null!;
+    // One view for the module's life: the view subscribes to the view model and never lets go.
+    private ShelfView? _view;
 
     /// <summary>
     /// Set when a drop lands on the shelf itself. CreateData clears it before every drag-out, so a
@@ -299,7 +301,7 @@ public sealed class ShelfModule : INotchModule, IWidgetProvider, IVisibilityAwar
     public FrameworkElement? CreateExpandedView()
     {
         _vm.LauncherAvailable = Launcher is not null;
-        return new ShelfView(_vm, this);
+        return _view ??= new ShelfView(_vm, this);
     }
 
     public FrameworkElement? CreateDashboardTile() => null;

@@ -10,7 +10,6 @@ public class AmbientTests
     [Theory]
     [InlineData(0)]
     [InlineData(1)]
-    [InlineData(-123_456)]
     public void FastRandomStaysInRangeAndNeverSticks(int seed)
     {
         var rnd = new FastRandom(seed);

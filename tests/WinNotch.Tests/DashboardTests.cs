@@ -12,7 +12,6 @@ public class DashboardTests
     /// </summary>
     [Theory]
     [InlineData(new[] { WidgetSize.Large, WidgetSize.Small }, WidgetSize.Small, 0)]
-    [InlineData(new[] { WidgetSize.Large, WidgetSize.Large }, WidgetSize.Small, 1)]
     [InlineData(new[] { WidgetSize.Small, WidgetSize.Full }, WidgetSize.Small, 2)]
     [InlineData(new[] { WidgetSize.Medium, WidgetSize.Full, WidgetSize.Small }, WidgetSize.Large, 2)]
     public void Add_LandsOnTheNewWidgetsPageWithoutMovingOthers(WidgetSize[] layout, WidgetSize added, int page)

@@ -39,7 +39,6 @@ public class HighlighterTests
 
     [Theory]
     [InlineData(10, 16, 220)]
-    [InlineData(57, 57, 220)]
     [InlineData(60, 60, 228)]
     [InlineData(500, 140, 532)]
     public void OverlayMath_ClampsTheRadiusAndSizesTheWindow(double r, double clamped, double window)

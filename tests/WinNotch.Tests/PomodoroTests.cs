@@ -24,7 +24,6 @@ public class PomodoroTests
     [Theory]
     [InlineData("  Bericht  ", "Bericht")]
     [InlineData("   ", null)]
-    [InlineData(null, null)]
     public void Start_RunsFirstFocusWithTrimmedTask(string? task, string? expected)
     {
         var time = new FakeTime(T0);

@@ -41,6 +41,6 @@ public sealed record SpotifyUser(string Name, bool Premium);
 public sealed record SpotifyPlaylist(string Id, string Uri, string Name, string Owner, string? ImageUrl, int Tracks);
 
 /// <summary>
-/// ExpiresUtc liegt etwas vor dem echten Ablauf, damit rechtzeitig erneuert wird.
+/// ExpiresUtc lies a little before the real expiry, so the token is renewed in time.
 /// </summary>
 public sealed record SpotifyTokens(string AccessToken, string RefreshToken, DateTimeOffset ExpiresUtc);
