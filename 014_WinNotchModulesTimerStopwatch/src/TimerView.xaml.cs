@@ -17,7 +17,7 @@ public partial class TimerView : UserControl
         DraftSec.MouseWheel += (_, e) => { vm.WheelDraft(minutes: false, e.Delta); e.Handled = true; };
 
         // Focus is queued at Input priority so it runs after pending layout, letting InputBox take
-        // focus once input mode (CreationDraft) shows it.
+        // focus once input mode (no timer selected) shows it.
         vm.FocusInputRequested += (_, _) => Dispatcher.BeginInvoke(() =>
         {
             InputBox.Focus();

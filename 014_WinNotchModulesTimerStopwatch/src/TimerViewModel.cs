@@ -98,10 +98,6 @@ public sealed partial class TimerViewModel : ObservableObject
     [ObservableProperty] private TimerItemViewModel? _selectedTimer;
     [ObservableProperty] private bool _hasTimer;
 
-    /// <summary>Eingabemodus: kein Timer gewählt (Sollfeld hervorgehoben, Texteingabe sichtbar).</summary>
-    public bool CreationDraft => !HasTimer;
-    partial void OnHasTimerChanged(bool value) => OnPropertyChanged(nameof(CreationDraft));
-
     /// <summary>1–3 Reiter für Stoppuhr 1–3 (Tab 1 im Timer-Bereich).</summary>
     public ObservableCollection<StopwatchChipViewModel> Stopwatches { get; } = [];
 

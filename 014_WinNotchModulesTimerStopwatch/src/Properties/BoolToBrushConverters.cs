@@ -12,13 +12,13 @@ public static class BoolToBrushConverters
     private static readonly Brush DraftBorder = Frozen(Color.FromArgb(0x4D, 0xFF, 0xFF, 0xFF));
     private static readonly Brush IdleFill = Frozen(Color.FromArgb(0x0A, 0xFF, 0xFF, 0xFF));
 
-    /// <summary>Minute/second cell background: highlighted while drafting (true).</summary>
+    /// <summary>Minute/second cell background from HasTimer: highlighted while drafting (no timer selected).</summary>
     public static IValueConverter DraftCreationFill { get; } =
-        new Conv(v => v is true ? DraftFill : IdleFill);
+        new Conv(v => v is true ? IdleFill : DraftFill);
 
-    /// <summary>Minute/second cell border: visible while drafting (true).</summary>
+    /// <summary>Minute/second cell border from HasTimer: visible while drafting (no timer selected).</summary>
     public static IValueConverter DraftCreationBorder { get; } =
-        new Conv(v => v is true ? DraftBorder : Brushes.Transparent);
+        new Conv(v => v is true ? Brushes.Transparent : DraftBorder);
 
     /// <summary>Count &gt; 0 → Visible (shows the list once it has entries).</summary>
     public static IValueConverter CountToVisibilityInverseConverter { get; } =
