@@ -38,13 +38,12 @@ public static class NativeMethods
     public const int WS_EX_NOACTIVATE = 0x08000000;
     public const uint WS_POPUP = 0x80000000;
     public const uint SWP_NOSIZE = 0x1;
-    public const uint SWP_NOMOVE = 0x2;
     public const uint SWP_NOACTIVATE = 0x10;
     public const uint LWA_ALPHA = 0x2;
     public const int SM_SWAPBUTTON = 23;
     public const int VK_LBUTTON = 0x01;
     public const int VK_RBUTTON = 0x02;
-    public const uint MOD_ALT = 0x1, MOD_CONTROL = 0x2, MOD_SHIFT = 0x4, MOD_WIN = 0x8, MOD_NOREPEAT = 0x4000;
+    public const uint MOD_NOREPEAT = 0x4000;
     public const uint WDA_NONE = 0x0;
     public const uint WDA_EXCLUDEFROMCAPTURE = 0x11;
 
