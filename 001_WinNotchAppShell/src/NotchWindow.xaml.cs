@@ -134,6 +134,15 @@ public partial class NotchWindow : Window, INotchHost
         if (!_expanded && !e.Handled && e.OriginalSource == sender) Toggle();
     }
 
+    /// <summary>Ein Klick auf ein Banner neben seinen Knöpfen öffnet sein Modul, wie bei einer Pille.</summary>
+    private void Banner_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+    {
+        if (((FrameworkElement)sender).DataContext is not NotchNotification { ModuleId: { } id } n) return;
+        e.Handled = true;
+        _notifications.Dismiss(n);
+        ShowModule(id, userRequest: true);
+    }
+
     private void BannerAction_Click(object sender, RoutedEventArgs e)
     {
         if (((FrameworkElement)sender).DataContext is NotchAction action) _notifications.Run(action);

@@ -1,6 +1,7 @@
 using System.Collections.Specialized;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
+using System.Text;
 using System.Windows;
 using System.Windows.Media.Imaging;
 using WinNotch.Core;
@@ -32,6 +33,9 @@ public sealed class ClipboardModule : INotchModule, IWidgetProvider, IVisibility
     private uint _ownWrite;
     // Das Fenster, das vor der Notch den Fokus hatte — Ziel für Strg+V.
     private nint _pasteTarget;
+    // Held in a field: the hook calls it until UnhookWinEvent.
+    private WinEventProc? _onForeground;
+    private nint _foregroundHook;
 
     public ClipboardHistory History { get; } = new();
 
@@ -49,6 +53,18 @@ public sealed class ClipboardModule : INotchModule, IWidgetProvider, IVisibility
     [DllImport("user32.dll")]
     private static extern void keybd_event(byte bVk, byte bScan, uint dwFlags, nuint dwExtraInfo);
 
+    private delegate void WinEventProc(nint hook, uint evt, nint hwnd, int idObject, int idChild, uint thread, uint time);
+
+    [DllImport("user32.dll")]
+    private static extern nint SetWinEventHook(uint eventMin, uint eventMax, nint module, WinEventProc proc, uint processId, uint threadId, uint flags);
+
+    [DllImport("user32.dll")]
+    private static extern bool UnhookWinEvent(nint hook);
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+    private static extern int GetClassName(nint hWnd, StringBuilder name, int max);
+
+    private const uint EVENT_SYSTEM_FOREGROUND = 3;
     private const byte VK_SHIFT = 0x10, VK_CONTROL = 0x11, VK_V = 0x56;
     private const uint KEYEVENTF_KEYUP = 0x2;
 
@@ -70,6 +86,10 @@ public sealed class ClipboardModule : INotchModule, IWidgetProvider, IVisibility
 
         _watcher.Changed += (_, _) => Capture();
         if (!_watcher.Start()) _vm.Status = "Die Zwischenablage lässt sich nicht überwachen.";
+        // Follows the foreground window, so the target is known however the notch is opened.
+        RememberTarget(GetForegroundWindow());
+        _onForeground = (_, _, hwnd, _, _, _, _) => RememberTarget(hwnd);
+        _foregroundHook = SetWinEventHook(EVENT_SYSTEM_FOREGROUND, EVENT_SYSTEM_FOREGROUND, 0, _onForeground, 0, 0, 0);
         context.Hotkeys.Register("clipboard.open", "Zwischenablage-Verlauf", "Ctrl+Alt+V", () => OpenPanel(true));
         return Task.CompletedTask;
     }
@@ -77,6 +97,7 @@ public sealed class ClipboardModule : INotchModule, IWidgetProvider, IVisibility
     public Task ShutdownAsync()
     {
         _watcher.Dispose();
+        UnhookWinEvent(_foregroundHook);
         return Task.CompletedTask;
     }
 
@@ -95,7 +116,6 @@ public sealed class ClipboardModule : INotchModule, IWidgetProvider, IVisibility
 
     public void OnShown()
     {
-        RememberTarget();
         // Auffrischen, damit „vor … Min.“ stimmt.
         _vm.Refresh();
     }
@@ -170,12 +190,15 @@ public sealed class ClipboardModule : INotchModule, IWidgetProvider, IVisibility
         catch { return ""; }
     }
 
-    /// <summary>Remembers the foreground window unless it belongs to this app.</summary>
-    private void RememberTarget()
+    /// <summary>Remembers the window unless it belongs to this app or to the taskbar.</summary>
+    private void RememberTarget(nint hwnd)
     {
-        var hwnd = GetForegroundWindow();
         GetWindowThreadProcessId(hwnd, out var pid);
-        if (hwnd != 0 && pid != Environment.ProcessId) _pasteTarget = hwnd;
+        var name = new StringBuilder(64);
+        GetClassName(hwnd, name, name.Capacity);
+        if (hwnd != 0 && pid != Environment.ProcessId
+            && name.ToString() is not ("Shell_TrayWnd" or "Shell_SecondaryTrayWnd" or "NotifyIconOverflowWindow"))
+            _pasteTarget = hwnd;
     }
 
     // ---------------------------------------------------------------- Aktionen
@@ -206,7 +229,6 @@ public sealed class ClipboardModule : INotchModule, IWidgetProvider, IVisibility
     {
         if (item is null) return;
         var e = item.Entry;
-        RememberTarget();
         try
         {
             var data = new DataObject();
@@ -278,7 +300,6 @@ public sealed class ClipboardModule : INotchModule, IWidgetProvider, IVisibility
 
     public void OpenPanel(bool focusSearch)
     {
-        RememberTarget();
         _ctx.Host.ShowModule(Id, userRequest: focusSearch);
         if (focusSearch) _vm.RequestSearchFocus();
     }

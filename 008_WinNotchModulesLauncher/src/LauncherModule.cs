@@ -49,7 +49,7 @@ namespace WinNotch.Modules.Launcher
         public FrameworkElement? CreateWidget(string widgetId, WidgetSize size) =>
             widgetId == "favorites" ? new LauncherWidget(_vm) : null;
 
-        /// <summary>Adds dropped files, folders or links to the favourites.</summary>
-        public void AddFromDrop(IDataObject data) => _vm.AddFromDrop(data);
+        /// <summary>Adds dropped files, folders or links to the favourites; returns how many.</summary>
+        public int AddFromDrop(IDataObject data) => _vm.AddFromDrop(data);
     }
 }

@@ -158,9 +158,10 @@ namespace WinNotch.Modules.Launcher
 
         /// <summary>
         /// External data only: files become App (programs and shortcuts), Folder or File; a URL
-        /// entry or URL-like text becomes Url. Targets already pinned are skipped.
+        /// entry or URL-like text becomes Url. Targets already pinned are skipped. Returns how many
+        /// entries were added.
         /// </summary>
-        public void AddFromDrop(IDataObject data)
+        public int AddFromDrop(IDataObject data)
         {
             var items = new List<LaunchItem>();
             if (data.GetData(DataFormats.FileDrop) is string[] paths)
@@ -168,10 +169,15 @@ namespace WinNotch.Modules.Launcher
             else if (UrlOf(data) is { } url)
                 items.Add(url);
 
+            var added = 0;
             foreach (var item in items)
                 if (!Favorites.Any(f => SameTarget(f.Item, item)))
+                {
                     Favorites.Add(Create(item, isFavorite: true));
+                    added++;
+                }
             Save();
+            return added;
         }
 
         private static LaunchItem FromPath(string path)

@@ -19,6 +19,8 @@ public sealed class MediaModule : INotchModule, IWidgetProvider
     private MediaSessionController _controller = null!;
     /// <summary>Die Phase, zu der zuletzt eine Playlist gestartet wurde.</summary>
     private FocusPhase _playedPhase;
+    /// <summary>Die letzte Pomodoro-Nachricht; nach dem Wiederverbinden startet ihre Playlist.</summary>
+    private PomodoroPhaseMessage? _phase;
 
     public string Id => "media";
     public string DisplayName => "Medien";
@@ -55,6 +57,7 @@ public sealed class MediaModule : INotchModule, IWidgetProvider
             var ok = await _client.TryRestoreAsync(ct);
             _spotify.SetConnected();
             if (!ok) return;
+            if (_phase is { } phase) OnPomodoroPhase(phase);
             await _spotify.LoadLibrary();
             await _controller.RefreshSpotifyAsync();
         }
@@ -74,12 +77,14 @@ public sealed class MediaModule : INotchModule, IWidgetProvider
 
     /// <summary>
     /// Die Nachricht kommt bei jeder Änderung der Pomodoro-Engine; nur wenn eine neue Phase läuft,
-    /// startet ihre Playlist (Pausieren und Fortsetzen starten nichts neu).
+    /// startet ihre Playlist (Pausieren und Fortsetzen starten nichts neu). Ohne Verbindung bleibt
+    /// die Phase offen, bis Spotify beim Start wiederhergestellt ist.
     /// </summary>
     private void OnPomodoroPhase(PomodoroPhaseMessage m)
     {
+        _phase = m;
         if (m.Phase == FocusPhase.None) { _playedPhase = FocusPhase.None; return; }
-        if (!m.IsRunning || m.Phase == _playedPhase) return;
+        if (!m.IsRunning || m.Phase == _playedPhase || !_client.IsConnected) return;
         _playedPhase = m.Phase;
         var uri = m.Phase == FocusPhase.Focus ? _spotify.FocusUri : _spotify.BreakUri;
         if (uri is not null) _ = _spotify.RunAsync(() => _client.PlayAsync(uri));

@@ -77,7 +77,9 @@ public sealed class PomodoroModule : INotchModule, IVisibilityAware, IWidgetProv
         // current values before the timer starts.
         OnTick();
         UpdateTickRate();
-        SendMessage();
+        // Sent through the dispatcher, after every module has started: Ambient and Media register
+        // for the message only after this module, and the messenger does not replay it.
+        Dispatcher.CurrentDispatcher.InvokeAsync(SendMessage);
         return Task.CompletedTask;
     }
 

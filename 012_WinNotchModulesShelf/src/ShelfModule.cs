@@ -337,7 +337,8 @@ public sealed class ShelfModule : INotchModule, IWidgetProvider, IVisibilityAwar
         }
     }
 
-    public void Drop(IDataObject data, DropZone zone)
+    /// <summary>False when the launcher took none of the data, so the drag leaves it where it was.</summary>
+    public bool Drop(IDataObject data, DropZone zone)
     {
         try
         {
@@ -349,8 +350,9 @@ public sealed class ShelfModule : INotchModule, IWidgetProvider, IVisibilityAwar
                 case DropZone.Launcher:
                     if (Launcher is { } launcher)
                     {
-                        launcher.AddFromDrop(data);
-                        _vm.Status = "An den Starter übergeben";
+                        var taken = launcher.AddFromDrop(data) > 0;
+                        _vm.Status = taken ? "An den Starter übergeben" : "Vom Starter nicht übernommen";
+                        return taken;
                     }
                     break;
                 default:
@@ -378,6 +380,7 @@ public sealed class ShelfModule : INotchModule, IWidgetProvider, IVisibilityAwar
             _ctx.Logger.Warn("Ablegen fehlgeschlagen", ex);
             _vm.Status = "Ablegen fehlgeschlagen";
         }
+        return true;
     }
 
     /// <summary>Files and folders from a file drop, else one link or text entry.</summary>

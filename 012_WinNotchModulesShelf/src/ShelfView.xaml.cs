@@ -42,8 +42,9 @@ public partial class ShelfView
             // to the shelf.
             var zone = ZoneAt(e.GetPosition(Zones));
             EndDrag();
-            if (ShelfModule.CanAccept(e.Data))
-                _module.Drop(e.Data, zone == DropZone.None ? DropZone.Shelf : zone);
+            // A refused hand-over reports None, so the dragged shelf item stays.
+            if (ShelfModule.CanAccept(e.Data) && !_module.Drop(e.Data, zone == DropZone.None ? DropZone.Shelf : zone))
+                e.Effects = DragDropEffects.None;
             e.Handled = true;
         };
 
@@ -190,6 +191,8 @@ public partial class ShelfView
         // DoDragDrop blocks until the drop finishes; Handed is reported only when the target
         // accepted a copy or link.
         var effect = DragDrop.DoDragDrop(this, data, DragDropEffects.Copy | DragDropEffects.Link);
+        // A drag cancelled over the panel gets no Drop or outside DragLeave to clear the zones.
+        EndDrag();
         if (effect != DragDropEffects.None) _module.Handed(raw);
     }
 

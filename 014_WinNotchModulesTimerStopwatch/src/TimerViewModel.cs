@@ -279,6 +279,10 @@ public sealed partial class TimerViewModel : ObservableObject
         Draft = next;
     }
 
+    /// <summary>Mausrad über der Countdown-Liste: wie im Minutenfeld.</summary>
+    [RelayCommand]
+    private void WheelInput(int delta) => WheelDraft(minutes: true, delta);
+
     /// <summary>Großanzeige kompakt: „00:54", unter einer Stunde ohne Stundenziffer.</summary>
     public static string FormatCountdown(TimeSpan t)
     {

@@ -15,8 +15,9 @@ public static class PanelWheel
     private static void OnSendChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
         if (d is not UIElement element) return;
-        element.MouseWheel -= OnMouseWheel;
-        if (e.NewValue is not null) element.MouseWheel += OnMouseWheel;
+        element.RemoveHandler(UIElement.MouseWheelEvent, new MouseWheelEventHandler(OnMouseWheel));
+        // Handled events too: a ScrollViewer inside marks every wheel event handled.
+        if (e.NewValue is not null) element.AddHandler(UIElement.MouseWheelEvent, new MouseWheelEventHandler(OnMouseWheel), true);
     }
 
     private static void OnMouseWheel(object sender, MouseWheelEventArgs e)
