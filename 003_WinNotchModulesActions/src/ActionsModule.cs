@@ -107,7 +107,7 @@ public sealed class ActionsModule : INotchModule, IWidgetProvider
     {
         // Windows keeps only one pending shutdown; the old one is aborted first so the new /t can
         // take its place.
-        if (_scheduled is not null) Shutdown("/a"); // altes zuerst abbrechen
+        if (_scheduled is not null) Shutdown("/a", wait: true); // altes zuerst abbrechen
         // Fractional seconds are truncated: a 90.7 second delay becomes /t 90.
         Shutdown($"/s /t {(int)delay.TotalSeconds}");
         // The stored target is local time, matching the DateTime.Now comparisons in TickSchedule
@@ -168,12 +168,13 @@ public sealed class ActionsModule : INotchModule, IWidgetProvider
         _vm.UpdateSchedule(_scheduled);
     }
 
-    private static void Shutdown(string args)
+    private static void Shutdown(string args, bool wait = false)
     {
         // shutdown.exe — robuster (inkl. /a, /t) als Win32Shutdown.
         var psi = new ProcessStartInfo("shutdown.exe", args) { CreateNoWindow = true, UseShellExecute = false };
-        // Only the process handle is released; the command is not awaited and its exit code is
-        // never checked.
-        Process.Start(psi)?.Dispose();
+        // Only a wait: true call (the abort before a new schedule) is awaited, so it cannot cancel
+        // the schedule after it; the exit code is never checked.
+        using var p = Process.Start(psi);
+        if (wait) p?.WaitForExit();
     }
 }

@@ -11,14 +11,15 @@ namespace WinNotch.Modules.Clipboard;
 public sealed class ClipboardWatcher : IDisposable
 {
     private HwndSource? _source;
+    private bool _listening;
     private readonly DispatcherTimer _debounce = new() { Interval = TimeSpan.FromMilliseconds(120) };
     public event EventHandler? Changed;
 
     /// <summary>Hat das System den Listener wirklich angenommen?</summary>
     public bool Start()
     {
-        // Repeated calls neither create another window nor register the listener again.
-        if (_source != null) return true;
+        // Repeated calls create no other window; a listener the system refused is asked for again.
+        if (_source != null) return _listening || (_listening = NativeMethods.AddClipboardFormatListener(_source.Handle));
         var p = new HwndSourceParameters("DranotraNotchClipboard")
         {
             ParentWindow = NativeMethods.HWND_MESSAGE,   // Message-only
@@ -28,7 +29,7 @@ public sealed class ClipboardWatcher : IDisposable
         _source.AddHook(WndProc);
         _debounce.Tick += (_, _) => { _debounce.Stop(); Changed?.Invoke(this, EventArgs.Empty); };
         // On false, the window exists but receives no clipboard notifications.
-        return NativeMethods.AddClipboardFormatListener(_source.Handle);
+        return _listening = NativeMethods.AddClipboardFormatListener(_source.Handle);
     }
 
     private nint WndProc(nint hwnd, int msg, nint wParam, nint lParam, ref bool handled)

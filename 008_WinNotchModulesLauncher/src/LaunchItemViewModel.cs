@@ -49,7 +49,6 @@ namespace WinNotch.Modules.Launcher
 
         /// <summary>
         /// Derived display properties read Item, so each is raised again when Item is replaced.
-        /// KindText is not raised here.
         /// </summary>
         partial void OnItemChanged(LaunchItem value)
         {
@@ -58,6 +57,7 @@ namespace WinNotch.Modules.Launcher
             OnPropertyChanged(nameof(LetterBrush));
             OnPropertyChanged(nameof(Tooltip));
             OnPropertyChanged(nameof(CanRunAsAdmin));
+            OnPropertyChanged(nameof(KindText));
         }
 
         private static readonly System.Windows.Media.Color[] LetterColors =

@@ -156,16 +156,12 @@ public sealed class PomodoroModule : INotchModule, IVisibilityAware, IWidgetProv
     private void UpdateTickRate()
     {
         var s = _engine.Session;
-        // The timer only runs while a phase counts down or a confirmation prompt pulses; paused or
-        // idle sessions need no 250 ms refresh.
-        if (s?.State == TimerState.Running || s?.AwaitingConfirmation == true)
-        {
-            if (!_tick.IsEnabled) _tick.Start();
-        }
-        else
-        {
-            _tick.Stop();
-        }
+        // The timer ticks every 250 ms only while a phase counts down or a confirmation prompt
+        // pulses; paused or idle sessions tick once a minute, enough to notice the date rolling
+        // over at midnight.
+        var interval = TimeSpan.FromMilliseconds(s?.State == TimerState.Running || s?.AwaitingConfirmation == true ? 250 : 60_000);
+        if (_tick.Interval != interval) _tick.Interval = interval;
+        if (!_tick.IsEnabled) _tick.Start();
     }
 
     private void OnPowerModeChanged(object? sender, PowerModeChangedEventArgs e)

@@ -82,14 +82,14 @@ public sealed class ScreenshotModule : INotchModule, IWidgetProvider
             enc.Save(fs);
         }
         catch (Exception ex) { _ctx.Logger.Warn("Screenshot nicht speicherbar", ex); path = ""; }
-        TrySetClipboard(() => Clipboard.SetImage(shot));
+        var copied = TrySetClipboard(() => Clipboard.SetImage(shot));
 
         _vm.LastImage = shot;
         _vm.LastPath = path.Length > 0 ? path : null;
         _vm.LastInfo = $"{shot.PixelWidth} × {shot.PixelHeight} · {DateTime.Now:HH:mm:ss}";
         _ctx.Notifications.Show(new NotchNotification
         {
-            Title = "Screenshot in der Zwischenablage",
+            Title = copied ? "Screenshot in der Zwischenablage" : "Screenshot aufgenommen",
             Message = path.Length > 0 ? Path.GetFileName(path) : "Speichern fehlgeschlagen",
             Image = shot,
             Glyph = "\uE722",
@@ -135,9 +135,9 @@ public sealed class ScreenshotModule : INotchModule, IWidgetProvider
                 Notify("Kein Text erkannt", null, "\uE7BA", Palette.Orange);
                 return;
             }
-            TrySetClipboard(() => Clipboard.SetText(text));
+            var copied = TrySetClipboard(() => Clipboard.SetText(text));
             string shortText = text.Replace(Environment.NewLine, " ");
-            Notify("Text in der Zwischenablage",
+            Notify(copied ? "Text in der Zwischenablage" : "Text erkannt",
                 shortText.Length > 80 ? shortText[..80] + " …" : shortText, "\uE8D2", Palette.Blue);
         }
         catch (Exception ex)
@@ -195,11 +195,11 @@ public sealed class ScreenshotModule : INotchModule, IWidgetProvider
             // Alpha is dropped, and X2 gives uppercase digits, e.g. R=255, G=128, B=0 becomes
             // "#FF8000".
             string hex = $"#{c.R:X2}{c.G:X2}{c.B:X2}";
-            TrySetClipboard(() => Clipboard.SetText(hex));
+            var copied = TrySetClipboard(() => Clipboard.SetText(hex));
             AddSwatch(hex, save: true);
             _ctx.Notifications.Show(new NotchNotification
             {
-                Title = hex + " kopiert",
+                Title = copied ? hex + " kopiert" : hex,
                 Message = $"RGB {c.R}, {c.G}, {c.B}",
                 Glyph = "\uE790",
                 Accent = c,
@@ -237,14 +237,15 @@ public sealed class ScreenshotModule : INotchModule, IWidgetProvider
         });
 
     /// <summary>Zwischenablage gegen fremde Sperren (Win+V, Tastaturmanager) schreiben.</summary>
-    internal static void TrySetClipboard(Action set)
+    internal static bool TrySetClipboard(Action set)
     {
         // This makes five attempts, each failure followed by 60 ms of blocking sleep, so the worst
-        // case is about 300 ms. If the last attempt fails, nothing is reported.
+        // case is about 300 ms. If the last attempt fails, false tells the caller.
         for (int i = 0; i < 5; i++)
         {
-            try { set(); return; }
+            try { set(); return true; }
             catch (COMException) { Thread.Sleep(60); }
         }
+        return false;
     }
 }

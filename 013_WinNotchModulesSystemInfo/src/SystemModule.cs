@@ -25,13 +25,15 @@ public sealed class SystemModule : INotchModule, IVisibilityAware, IWidgetProvid
         _ctx = context;
         _vm.KillAction = Kill;
         _timer.Tick += (_, _) => Sample();
-        _ctx.Host.ExpandedChanged += (_, _) => UpdateRate();
+        _ctx.Host.ExpandedChanged += OnExpandedChanged;
         Sample();
         UpdateRate();
         return Task.CompletedTask;
     }
 
-    public Task ShutdownAsync() { _timer.Stop(); return Task.CompletedTask; }
+    public Task ShutdownAsync() { _ctx.Host.ExpandedChanged -= OnExpandedChanged; _timer.Stop(); return Task.CompletedTask; }
+
+    private void OnExpandedChanged(object? sender, EventArgs e) => UpdateRate();
 
     public FrameworkElement CreateExpandedView() => new SystemView { DataContext = _vm };
     public FrameworkElement? CreateDashboardTile() => new SystemTile { DataContext = _vm };

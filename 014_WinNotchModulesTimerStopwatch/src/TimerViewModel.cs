@@ -180,7 +180,8 @@ public sealed partial class TimerViewModel : ObservableObject
     {
         // The engine returns null when it refuses a new timer; the hint assumes the only reason is
         // the limit of five.
-        var timer = _timers.Start(name ?? "", d, action ?? EndAction);
+        // Without an explicit action the saved default applies, not the action of the timer shown.
+        var timer = _timers.Start(name ?? "", d, action ?? _settings.Get("endAction", TimerEndAction.SoundAndMessage));
         if (timer is null)
         {
             InputHint = "Höchstens 5 Timer gleichzeitig";
@@ -203,10 +204,11 @@ public sealed partial class TimerViewModel : ObservableObject
     [RelayCommand]
     private void AddMinutes(string? value)
     {
-        // A missing or unparsable argument counts as one minute; negative values subtract.
+        // A missing or unparsable argument counts as one minute; negative values subtract, the
+        // draft down to 5 s as with the wheel.
         var minutes = int.TryParse(value, out var parsed) ? parsed : 1;
         if (SelectedTimer is not null) _timers.Add(SelectedTimer.Id, TimeSpan.FromMinutes(minutes));
-        else Draft += TimeSpan.FromMinutes(minutes);
+        else Draft = TimeSpan.FromTicks(Math.Max((Draft + TimeSpan.FromMinutes(minutes)).Ticks, TimeSpan.FromSeconds(5).Ticks));
     }
 
     [RelayCommand]
@@ -324,13 +326,16 @@ public sealed partial class TimerViewModel : ObservableObject
             ? "Keine laufenden Timer"
             : $"{_timers.ActiveCount} von 5";
 
-        if (SelectedTimer is not null && _timers.Get(SelectedTimer.Id) is { } selected
-            && selected.EndAction != EndAction)
+        // Input mode shows the saved default again instead of the last timer's action.
+        var shown = SelectedTimer is not null && _timers.Get(SelectedTimer.Id) is { } selected
+            ? selected.EndAction
+            : _settings.Get("endAction", TimerEndAction.SoundAndMessage);
+        if (shown != EndAction)
         {
             // The backing field is written directly so OnEndActionChanged does not run: showing a
             // timer's own action must neither overwrite the saved default nor write back to the
             // timer.
-            _endAction = selected.EndAction; // per Uhr gesetzt – ohne Schreib-zurück
+            _endAction = shown; // per Uhr gesetzt – ohne Schreib-zurück
             OnPropertyChanged(nameof(EndAction));
             OnPropertyChanged(nameof(EndActionLabel));
         }

@@ -184,12 +184,13 @@ public sealed class WeatherModule : INotchModule, IWidgetProvider
         var hum = cur.GetProperty("relative_humidity_2m").GetInt32();
 
         _vm.City = snap.City;
-        // Math.Round rounds halves to even, so 2.5 becomes 2° and 3.5 becomes 4°.
-        _vm.Temperature = $"{Math.Round(temp):0}°";
+        // Math.Round rounds halves to even, so 2.5 becomes 2° and 3.5 becomes 4°. Temperatures
+        // use "0;-0;0", so a value rounded to minus zero shows as 0°.
+        _vm.Temperature = $"{Math.Round(temp):0;-0;0}°";
         _vm.Code = code;
         _vm.IsDay = isDay;
         _vm.Description = WeatherIcon.Describe(code, isDay);
-        _vm.Details = $"Gefühlt {Math.Round(feels):0}° · Wind {Math.Round(wind):0} km/h · {hum} %";
+        _vm.Details = $"Gefühlt {Math.Round(feels):0;-0;0}° · Wind {Math.Round(wind):0} km/h · {hum} %";
 
         // Stündlich von „jetzt“
         var hourly = root.GetProperty("hourly");
@@ -212,7 +213,7 @@ public sealed class WeatherModule : INotchModule, IWidgetProvider
         // the example). It shows fewer if the data ends sooner.
         for (var i = startIdx + 1; i < Math.Min(times.Count, startIdx + 9); i++)
             _vm.Hours.Add(new HourForecast(
-                $"{times[i]:HH} Uhr", codes[i], days[i], $"{Math.Round(temps[i]):0}°",
+                $"{times[i]:HH} Uhr", codes[i], days[i], $"{Math.Round(temps[i]):0;-0;0}°",
                 rains[i] >= 20 ? $"{rains[i]} %" : ""));
 
         // Täglich
@@ -235,10 +236,10 @@ public sealed class WeatherModule : INotchModule, IWidgetProvider
             // The first two days are labelled "Heute" and "Morgen"; later days get the German
             // weekday name.
             var label = i switch { 0 => "Heute", 1 => "Morgen", _ => dTimes[i].ToString("dddd", De) };
-            _vm.Days.Add(new DayForecast(label, dCode[i], $"{Math.Round(dMin[i]):0}°", $"{Math.Round(dMax[i]):0}°",
+            _vm.Days.Add(new DayForecast(label, dCode[i], $"{Math.Round(dMin[i]):0;-0;0}°", $"{Math.Round(dMax[i]):0;-0;0}°",
                 (dMin[i] - lo) / range, (dMax[i] - dMin[i]) / range, dRain[i] >= 20 ? $"{dRain[i]} %" : ""));
         }
-        if (dMax.Count > 0) _vm.HighLow = $"H {Math.Round(dMax[0]):0}°  T {Math.Round(dMin[0]):0}°";
+        if (dMax.Count > 0) _vm.HighLow = $"H {Math.Round(dMax[0]):0;-0;0}°  T {Math.Round(dMin[0]):0;-0;0}°";
 
         _vm.HasData = true;
         _vm.Status = $"Aktualisiert {snap.FetchedLocal:HH:mm} · Open-Meteo";

@@ -31,7 +31,7 @@ public class DurationParserTests
     // Doppelpunkt-Formen
     [InlineData("1:25", 85, null)]
     [InlineData("1:25:30", 5130, null)]
-    [InlineData("1:25:99", 5199, null)]
+    [InlineData("1:25:99", null, null)]
     [InlineData("1:75", null, null)]
     [InlineData("0:00", null, null)]
     // Uhrzeiten (jetzt 14:00)
@@ -141,6 +141,8 @@ public class TimerEngineTests
         var done = Start(10);
         _clock.Advance(10);
         _engine.Tick();
+        _engine.Add(done.Id, TimeSpan.FromMinutes(-1));
+        Assert.Equal(TimerState.Finished, _engine.Get(done.Id)!.State);
         _engine.Add(done.Id, TimeSpan.FromMinutes(1));
         var again = _engine.Get(done.Id)!;
         Assert.Equal(TimerState.Running, again.State);
@@ -151,6 +153,12 @@ public class TimerEngineTests
         _engine.Pause(paused.Id);
         _engine.Add(paused.Id, TimeSpan.FromMinutes(2));
         Assert.Equal(TimeSpan.FromMinutes(12), _engine.Remaining(_engine.Get(paused.Id)!));
+
+        // Um mehr als die Restzeit verkürzt: bleibt unverändert statt negativ.
+        var almost = Start(30);
+        _engine.Pause(almost.Id);
+        _engine.Add(almost.Id, TimeSpan.FromMinutes(-1));
+        Assert.Equal(TimeSpan.FromSeconds(30), _engine.Remaining(_engine.Get(almost.Id)!));
     }
 
     [Fact]

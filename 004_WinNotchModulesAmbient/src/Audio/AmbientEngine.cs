@@ -145,9 +145,10 @@ public sealed class AmbientEngine : ISampleProvider, IDisposable
                 return;
             }
 
+            IWavePlayer? player = null;
             try
             {
-                (IWavePlayer player, string info) = this.CreateOutput();
+                (player, string info) = this.CreateOutput();
                 player.PlaybackStopped += (_, e) =>
                 {
                     if (e.Exception is not null)
@@ -155,8 +156,8 @@ public sealed class AmbientEngine : ISampleProvider, IDisposable
                         this.OutputFailed?.Invoke(e.Exception);
                     }
                 };
-                // _out is stored only after Play succeeds. On any failure it stays null and
-                // OutputFailed is raised, so a later call can try again.
+                // _out is stored only after Play succeeds. On any failure it stays null, the player
+                // and device are released and OutputFailed is raised, so a later call can try again.
                 player.Play();
                 this._out = player;
                 this.OutputInfo = info;
@@ -166,6 +167,9 @@ public sealed class AmbientEngine : ISampleProvider, IDisposable
             }
             catch (Exception ex)
             {
+                player?.Dispose();
+                this._device?.Dispose();
+                this._device = null;
                 this.OutputFailed?.Invoke(ex);
             }
         }
@@ -174,10 +178,12 @@ public sealed class AmbientEngine : ISampleProvider, IDisposable
     private (IWavePlayer Player, string Info) CreateOutput()
     {
         // Kopfhörer/Lautsprecher direkt im nativen Mix-Format; sonst WaveOut.
+        MMDevice? dev = null;
+        WasapiOut? wasapi = null;
         try
         {
             using MMDeviceEnumerator me = new MMDeviceEnumerator();
-            MMDevice dev = me.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
+            dev = me.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
             WaveFormat native = dev.AudioClient.MixFormat;
             // Only a stereo mix format uses WASAPI; any other channel count releases the device
             // and falls back to WaveOut.
@@ -188,7 +194,7 @@ public sealed class AmbientEngine : ISampleProvider, IDisposable
                 ISampleProvider src = native.SampleRate != 44_100
                     ? new WdlResamplingSampleProvider(this, native.SampleRate)
                     : this;
-                WasapiOut wasapi = new WasapiOut(dev, AudioClientShareMode.Shared, true, 120);
+                wasapi = new WasapiOut(dev, AudioClientShareMode.Shared, true, 120);
                 wasapi.Init(src);
                 // The device is kept so that StopOutput can release it.
                 this._device = dev;
@@ -199,7 +205,9 @@ public sealed class AmbientEngine : ISampleProvider, IDisposable
         }
         catch
         {
-            // WASAPI nicht verfügbar → WaveOut
+            // WASAPI nicht verfügbar → WaveOut; Angefangenes wird freigegeben.
+            wasapi?.Dispose();
+            dev?.Dispose();
         }
 
         WaveOutEvent w = new() { DesiredLatency = 200, NumberOfBuffers = 3 };

@@ -112,6 +112,13 @@ public sealed class Track
 
             this._source = null;
             this._current = 0;
+            // A target raised during the release saw the old source and prepared nothing, so the
+            // preparation starts here.
+            if (!this.IsSilent && Interlocked.Exchange(ref this._preparing, 1) == 0)
+            {
+                _ = Task.Run(this.Prepare);
+            }
+
             return;
         }
 

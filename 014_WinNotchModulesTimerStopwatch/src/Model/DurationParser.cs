@@ -66,9 +66,8 @@ public static partial class DurationParser
         if (m.Success)
         {
             int a = int.Parse(m.Groups["a"].Value), b = int.Parse(m.Groups["b"].Value);
-            // Only the second part is range-checked; with three parts the third goes into TimeSpan
-            // unchecked.
-            if (b > 59) return null;
+            // The second part, and with three parts the third, must stay below 60.
+            if (b > 59 || m.Groups["c"].Success && int.Parse(m.Groups["c"].Value) > 59) return null;
             var d = m.Groups["c"].Success
                 ? new TimeSpan(a, b, int.Parse(m.Groups["c"].Value))
                 : new TimeSpan(0, a, b);                 // 1:25 → 1 min 25 s

@@ -142,7 +142,7 @@ public sealed class StopwatchEngine
             // Laps may be null in stored data; they are replaced by an empty list.
             var entry = new Entry { Data = sw with { Laps = sw.Laps?.ToList() ?? new List<StopwatchLap>() } };
             // A start time in the future, e.g. after the clock was set back, leaves the stopwatch
-            // paused with its stored total.
+            // paused with its stored total, and the start time is dropped.
             if (entry.Data.StartedUtc is { } startedUtc && startedUtc <= now)
             {
                 // Time while the app was closed is added to the total, and the timestamp restarts
@@ -150,6 +150,7 @@ public sealed class StopwatchEngine
                 entry.Data = entry.Data with { AccumulatedBeforeStart = sw.AccumulatedBeforeStart + (now - startedUtc), StartedUtc = now };
                 entry.StartTimestamp = _time.GetTimestamp();
             }
+            else entry.Data = entry.Data with { StartedUtc = null };
             _entries.Add(entry);
         }
         Changed?.Invoke();
@@ -160,8 +161,9 @@ public sealed class StopwatchEngine
     /// CSV für eine Stoppuhr — Semikolon-getrennt (DE-Excel), Kopfzeile.
     public static string ToCsv(NamedStopwatch sw)
     {
-        // The name is inserted as is; a semicolon in it adds a column.
-        var sb = new System.Text.StringBuilder($"Stoppuhr;{sw.Name}\nRunde;Rundenzeit;Gesamtzeit\n");
+        // A name with a semicolon, quote or line break is quoted, inner quotes doubled.
+        var name = sw.Name.IndexOfAny([';', '"', '\r', '\n']) < 0 ? sw.Name : $"\"{sw.Name.Replace("\"", "\"\"")}\"";
+        var sb = new System.Text.StringBuilder($"Stoppuhr;{name}\nRunde;Rundenzeit;Gesamtzeit\n");
         foreach (var lap in sw.Laps)
             sb.Append(lap.Number).Append(';').Append(Format(lap.LapTime, true))
               .Append(';').Append(Format(lap.TotalTime, true)).Append('\n');

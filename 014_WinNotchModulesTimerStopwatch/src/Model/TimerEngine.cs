@@ -88,11 +88,13 @@ public sealed class TimerEngine
     }
 
     /// Verkürzen/verlängern um delta — die Gesamtdauer zieht mit, damit der Restanteil stimmt.
+    /// Ein angehaltener, bereiter oder fertiger Timer wird nicht unter null Restzeit verkürzt.
     public void Add(Guid id, TimeSpan delta) => Update(id, t => t.State switch
     {
         TimerState.Running => t with { TargetUtc = t.TargetUtc + delta, Duration = t.Duration + delta },
-        TimerState.Finished => t with { State = TimerState.Running, TargetUtc = Now + delta, Duration = delta, RemainingWhenPaused = delta, FinishedAtUtc = null },
-        _ => t with { RemainingWhenPaused = t.RemainingWhenPaused + delta, Duration = t.Duration + delta },
+        TimerState.Finished when delta > TimeSpan.Zero => t with { State = TimerState.Running, TargetUtc = Now + delta, Duration = delta, RemainingWhenPaused = delta, FinishedAtUtc = null },
+        _ when t.RemainingWhenPaused + delta > TimeSpan.Zero => t with { RemainingWhenPaused = t.RemainingWhenPaused + delta, Duration = t.Duration + delta },
+        _ => t,
     });
 
     public void Rename(Guid id, string name) => Update(id, t => t with { Name = name });
