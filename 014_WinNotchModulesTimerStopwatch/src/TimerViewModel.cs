@@ -42,7 +42,7 @@ public sealed partial class TimerViewModel : ObservableObject
         // Clamped because only tabs 0 and 1 exist; a stored value out of range would select
         // nothing.
         _tab = Math.Clamp(settings.Get("tab", 0), 0, 1);
-        _endAction = settings.Get("endAction", TimerEndAction.SoundAndMessage);
+        _endAction = SavedEndAction;
         _draft = TimeSpan.FromSeconds(settings.Get("draftSeconds", 300)); // 05:00
         // The stored list replaces the defaults entirely; an empty saved list stays empty.
         foreach (var template in settings.Get("templates", DefaultTemplates())!)
@@ -117,6 +117,9 @@ public sealed partial class TimerViewModel : ObservableObject
         _settings.Set("draftSeconds", (int)value.TotalSeconds);
     }
 
+    /// <summary>Gespeicherte Voreinstellung für neue Timer.</summary>
+    private TimerEndAction SavedEndAction => _settings.Get("endAction", TimerEndAction.SoundAndMessage);
+
     partial void OnEndActionChanged(TimerEndAction value)
     {
         OnPropertyChanged(nameof(EndActionLabel));
@@ -181,7 +184,7 @@ public sealed partial class TimerViewModel : ObservableObject
         // The engine returns null when it refuses a new timer; the hint assumes the only reason is
         // the limit of five.
         // Without an explicit action the saved default applies, not the action of the timer shown.
-        var timer = _timers.Start(name ?? "", d, action ?? _settings.Get("endAction", TimerEndAction.SoundAndMessage));
+        var timer = _timers.Start(name ?? "", d, action ?? SavedEndAction);
         if (timer is null)
         {
             InputHint = "Höchstens 5 Timer gleichzeitig";
@@ -329,7 +332,7 @@ public sealed partial class TimerViewModel : ObservableObject
         // Input mode shows the saved default again instead of the last timer's action.
         var shown = SelectedTimer is not null && _timers.Get(SelectedTimer.Id) is { } selected
             ? selected.EndAction
-            : _settings.Get("endAction", TimerEndAction.SoundAndMessage);
+            : SavedEndAction;
         if (shown != EndAction)
         {
             // The backing field is written directly so OnEndActionChanged does not run: showing a
