@@ -14,7 +14,7 @@ public class ActionsTests
     [InlineData("ActionsWidget.xaml", "RunFromWidgetCommand")]
     public void EveryPowerActionHasAButtonWhoseParameterParses(string file, string command)
     {
-        var xaml = XDocument.Load(Path.Combine(RepoDir(), "003_WinNotchModulesActions", "src", file));
+        var xaml = XDocument.Load(Path.Combine(RepoDir(), "src", "WinNotch.Modules.Actions", file));
         var parsed = xaml.Descendants()
             .Where(e => (string?)e.Attribute("Command") == $"{{Binding {command}}}")
             .Select(e => Enum.TryParse<PowerAction>((string?)e.Attribute("CommandParameter"), out var a) ? a : (PowerAction?)null)
