@@ -69,7 +69,7 @@ public sealed class ScreenshotModule : INotchModule, IWidgetProvider
             // The host is hidden for the whole capture. The delay lets it disappear so it is not
             // in the image.
             await Task.Delay(320);
-            var mon = NativeMethods.GetMonitor(true).Item1;
+            var mon = NativeMethods.GetMonitor(true).Bounds;
             shot = NativeMethods.CaptureScreen(mon.Left, mon.Top, mon.Width, mon.Height);
         }
 

@@ -10,7 +10,7 @@ namespace WinNotch.Modules.Media.Spotify;
 
 /// <summary>
 /// Client-only Spotify Web-API-Client (Controller + Browse). Hält den Refresh-Token
-/// DPAPI-geschützt im <see cref="AppPaths.DataDir"/>; liefert <see cref="SpotifyUser.IsPremium"/>
+/// DPAPI-geschützt im <see cref="AppPaths.DataDir"/>; liefert <see cref="SpotifyUser.Premium"/>
 /// aus dem Profil (benötigt user-read-private). Alle Aufrufe sind cancellable und fehlertolerant
 /// (401 → einmal nach Refresh wiederholen).
 /// </summary>
@@ -322,10 +322,10 @@ public sealed class SpotifyClient
             artist = "";
         string album = "";
         string? art = null;
-        if (t.TryGetProperty("album", out var album0) && album0.ValueKind == JsonValueKind.Object)
+        if (t.TryGetProperty("album", out var albumEl) && albumEl.ValueKind == JsonValueKind.Object)
         {
-            album = album0.TryGetProperty("name", out var an) ? an.GetString() ?? "" : "";
-            art = Image(album0, minImage);
+            album = albumEl.TryGetProperty("name", out var an) ? an.GetString() ?? "" : "";
+            art = Image(albumEl, minImage);
         }
         // The track's own images are used when the album has none, as with episodes.
         art ??= Image(t, minImage);
