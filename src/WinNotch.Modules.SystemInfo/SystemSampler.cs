@@ -108,7 +108,7 @@ public sealed class SystemSampler
         // Zero or negative lifetimes mean unknown and become null.
         TimeSpan? remaining = sp.BatteryLifeTime > 0
             ? TimeSpan.FromSeconds(sp.BatteryLifeTime)
-            : (TimeSpan?)null;
+            : null;
         return new BatterySample(percent, charging, remaining);
     }
 

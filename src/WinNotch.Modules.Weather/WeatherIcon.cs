@@ -115,8 +115,8 @@ public sealed class WeatherIcon : FrameworkElement
             // maps to "–".
             case >= 95:
                 Cloud(dc, 0, -6, 1, CloudDark);
-                var z = Geometry.Parse("M 33,40 L 25,53 L 31,53 L 27,63 L 39,48 L 33,48 L 37,40 Z");
-                dc.DrawGeometry(Bolt, null, z);
+                var boltShape = Geometry.Parse("M 33,40 L 25,53 L 31,53 L 27,63 L 39,48 L 33,48 L 37,40 Z");
+                dc.DrawGeometry(Bolt, null, boltShape);
                 break;
             // Unlisted codes, negatives included, fall back to a plain cloud.
             default:

@@ -117,7 +117,7 @@ public sealed class WeatherModule : INotchModule, IWidgetProvider
             // reused and geocoding is skipped.
             if (cached is not null && string.Equals(cached.City, city, StringComparison.OrdinalIgnoreCase))
             {
-                (lat, lon, _) = (cached.Lat, cached.Lon, city);
+                (lat, lon) = (cached.Lat, cached.Lon);
                 // An unforced call within 15 minutes reuses the cache. The 20-minute timer
                 // therefore fetches on nearly every tick, while the startup call can be served
                 // from the cache.
