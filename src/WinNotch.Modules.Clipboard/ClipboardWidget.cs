@@ -36,7 +36,7 @@ public sealed class ClipboardWidget : ContentControl
                 Orientation = System.Windows.Controls.Orientation.Horizontal,
                 Children =
                 {
-                    new TextBlock { Text = "\uE77F", Style = Res<Style>("T.Icon"), FontSize = 11, Foreground = Res<Brush>("Brush.Teal") },
+                    new TextBlock { Text = ClipboardModule.Glyph, Style = Res<Style>("T.Icon"), FontSize = 11, Foreground = Res<Brush>("Brush.Teal") },
                     new TextBlock { Text = "ZWISCHENABLAGE", Style = Res<Style>("T.Caption"), Margin = new Thickness(7, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center },
                 },
             },

@@ -161,7 +161,7 @@ public sealed class HighlighterWidget : System.Windows.Controls.ContentControl
 
         var header = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 8) };
         header.Children.Add(new System.Windows.Controls.TextBlock
-            { Text = "\uE7C9", Style = Res<Style>("T.Icon"), FontSize = 11, Foreground = Res<System.Windows.Media.Brush>("Brush.Yellow") });
+            { Text = HighlighterModule.Glyph, Style = Res<Style>("T.Icon"), FontSize = 11, Foreground = Res<System.Windows.Media.Brush>("Brush.Yellow") });
         header.Children.Add(new System.Windows.Controls.TextBlock
             { Text = "HIGHLIGHTER", Style = Res<Style>("T.Caption"), Margin = new Thickness(7, 0, 0, 0), VerticalAlignment = System.Windows.VerticalAlignment.Center });
 
@@ -169,7 +169,7 @@ public sealed class HighlighterWidget : System.Windows.Controls.ContentControl
         var dot = new Border { Width = 46, Height = 46, CornerRadius = new CornerRadius(23), BorderThickness = new Thickness(3) };
         dot.SetBinding(Border.BorderBrushProperty, new System.Windows.Data.Binding("ColorBrush"));
         var glyph = new System.Windows.Controls.TextBlock
-            { Text = "\uE7C9", Style = Res<Style>("T.Icon"), FontSize = 18, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = System.Windows.VerticalAlignment.Center };
+            { Text = HighlighterModule.Glyph, Style = Res<Style>("T.Icon"), FontSize = 18, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = System.Windows.VerticalAlignment.Center };
         void updDot()
         {
             // When the highlight is on, the fill is the chosen colour at alpha 64 of 255, about 25

@@ -31,7 +31,7 @@ public sealed class AmbientEngine : ISampleProvider, IDisposable
     private float _gain;
 
     // ISampleProvider am Ende der Kette.
-    public WaveFormat WaveFormat { get; } = WaveFormat.CreateIeeeFloatWaveFormat(44_100, 2);
+    public WaveFormat WaveFormat { get; } = WaveFormat.CreateIeeeFloatWaveFormat(Generator.Rate, 2);
 
     // Abgriff der Summe vor Pegel und Begrenzer; wird im Audio-Thread aufgerufen.
     internal Action<float[], int, int>? Tap;
@@ -65,8 +65,8 @@ public sealed class AmbientEngine : ISampleProvider, IDisposable
     /// One-pole coefficients per stereo frame. Gain follows with a 0.25 s time constant and the
     /// limiter releases with 0.4 s; about 63 % of a gain step is covered after 11,025 frames.
     /// </summary>
-    private static readonly float Smooth = (float)(1 - Math.Exp(-1 / (0.25 * 44_100)));
-    private static readonly float LimitRelease = (float)(1 - Math.Exp(-1 / (0.4 * 44_100)));
+    private static readonly float Smooth = (float)(1 - Math.Exp(-1 / (0.25 * Generator.Rate)));
+    private static readonly float LimitRelease = (float)(1 - Math.Exp(-1 / (0.4 * Generator.Rate)));
 
     public int Read(float[] buffer, int offset, int count)
     {
@@ -79,13 +79,13 @@ public sealed class AmbientEngine : ISampleProvider, IDisposable
 
         // Tap receives the raw sum, before gain and limiting.
         this.Tap?.Invoke(buffer, offset, count);
-        float duck = this.Paused ? 0f : this.Master * this.Duck; // Pause / Ziel
+        float target = this.Paused ? 0f : this.Master * this.Duck; // Pause / Ziel
         float g = this._gain;
         float limit = this._limit;
         // Steps through stereo pairs, so count is taken to be even.
         for (int i = 0; i < count; i += 2)
         {
-            g += (duck - g) * Smooth;
+            g += (target - g) * Smooth;
             float l = (buffer[offset + i] * g);
             float r = (buffer[offset + i + 1] * g);
             float peak = Math.Max(Math.Abs(l), Math.Abs(r));
@@ -191,7 +191,7 @@ public sealed class AmbientEngine : ISampleProvider, IDisposable
             {
                 // The engine renders at 44.1 kHz, so a device running at, say, 48 kHz gets a
                 // resampled stream.
-                ISampleProvider src = native.SampleRate != 44_100
+                ISampleProvider src = native.SampleRate != Generator.Rate
                     ? new WdlResamplingSampleProvider(this, native.SampleRate)
                     : this;
                 wasapi = new WasapiOut(dev, AudioClientShareMode.Shared, true, 120);

@@ -23,8 +23,8 @@ public sealed class CrossfadeLoop : ISampleProvider, IDisposable
     private Source? _next;
 
     // Lesepuffer für aktuelle und nächste Quelle.
-    private float[] _a = Array.Empty<float>();
-    private float[] _b = Array.Empty<float>();
+    private float[] _currentBuffer = Array.Empty<float>();
+    private float[] _nextBuffer = Array.Empty<float>();
 
     /// <summary>
     /// Opens the file for playback here, and MeasureGain opens it once more for loudness; a file
@@ -108,26 +108,26 @@ public sealed class CrossfadeLoop : ISampleProvider, IDisposable
                 chunk = 2;
             }
 
-            if (this._a.Length < chunk)
+            if (this._currentBuffer.Length < chunk)
             {
-                this._a = new float[chunk];
-                this._b = new float[chunk];
+                this._currentBuffer = new float[chunk];
+                this._nextBuffer = new float[chunk];
             }
 
             // Both readers advance in lockstep, so at the swap the new one is already one fade
             // length into the file.
-            this._current.ReadExact(this._a, chunk);
+            this._current.ReadExact(this._currentBuffer, chunk);
 
             if (this._next is null)
             {
                 for (int i = 0; i < chunk; i++)
                 {
-                    buffer[offset + written + i] = this._a[i] * this._gain;
+                    buffer[offset + written + i] = this._currentBuffer[i] * this._gain;
                 }
             }
             else
             {
-                this._next.ReadExact(this._b, chunk);
+                this._next.ReadExact(this._nextBuffer, chunk);
 
                 // Equal-Power-Crossfade.
                 for (int i = 0; i < chunk; i += 2)
@@ -141,8 +141,8 @@ public sealed class CrossfadeLoop : ISampleProvider, IDisposable
                     float o = (float)Math.Cos(f * (Math.PI / 2));
                     float n = (float)Math.Sin(f * (Math.PI / 2));
 
-                    buffer[offset + written + i] = ((this._a[i] * o) + (this._b[i] * n)) * this._gain;
-                    buffer[offset + written + i + 1] = ((this._a[i + 1] * o) + (this._b[i + 1] * n)) * this._gain;
+                    buffer[offset + written + i] = ((this._currentBuffer[i] * o) + (this._nextBuffer[i] * n)) * this._gain;
+                    buffer[offset + written + i + 1] = ((this._currentBuffer[i + 1] * o) + (this._nextBuffer[i + 1] * n)) * this._gain;
                 }
             }
 

@@ -142,9 +142,9 @@ public sealed class Track
         {
             c += (target - c) * Smooth;
             // A target of 0.5 therefore plays at 0.25, about -12 dB.
-            float lg = c * c; // quadratische Pegelkurve
-            dest[offset + i] += this._buffer[i] * lg;
-            dest[offset + i + 1] += this._buffer[i + 1] * lg;
+            float gain = c * c; // quadratische Pegelkurve
+            dest[offset + i] += this._buffer[i] * gain;
+            dest[offset + i + 1] += this._buffer[i + 1] * gain;
         }
 
         this._current = c;
