@@ -4,7 +4,7 @@ using System.Windows.Controls;
 using WinNotch.Core.Interop;
 using Controls = System.Windows.Controls;
 using WInterop = System.Windows.Interop;
-using WPF = System.Windows.Forms;
+using WinForms = System.Windows.Forms;
 
 namespace WinNotch.App.Shell;
 
@@ -15,7 +15,7 @@ namespace WinNotch.App.Shell;
 /// </summary>
 public sealed class TrayIcon : IDisposable
 {
-    private readonly WPF.NotifyIcon _icon;
+    private readonly WinForms.NotifyIcon _icon;
     private readonly ContextMenu _menu;
     private readonly MenuItem _captureItem;
 
@@ -26,9 +26,9 @@ public sealed class TrayIcon : IDisposable
         // auf die Taskleisten-Grösse bringen.
         System.IO.Stream iconStream = Application.GetResourceStream(
             new Uri("pack://application:,,,/Assets/winnotch.ico")).Stream;
-        _icon = new WPF.NotifyIcon
+        _icon = new WinForms.NotifyIcon
         {
-            Icon = new System.Drawing.Icon(iconStream, WPF.SystemInformation.SmallIconSize),
+            Icon = new System.Drawing.Icon(iconStream, WinForms.SystemInformation.SmallIconSize),
             Text = "EvlaTec",
             Visible = true,
         };
@@ -53,8 +53,8 @@ public sealed class TrayIcon : IDisposable
         _icon.MouseUp += (_, e) =>
         {
             // Buttons other than left and right are ignored.
-            if (e.Button == WPF.MouseButtons.Left) toggleNotch();
-            else if (e.Button == WPF.MouseButtons.Right) ShowMenu();
+            if (e.Button == WinForms.MouseButtons.Left) toggleNotch();
+            else if (e.Button == WinForms.MouseButtons.Right) ShowMenu();
         };
     }
 

@@ -6,7 +6,7 @@ public partial class ActionsView : UserControl
 {
     public ActionsView()
     {
-        // Builds the content declared in ActionsView.xaml, which defines no children.
+        // Builds the content declared in ActionsView.xaml.
         InitializeComponent();
     }
 }

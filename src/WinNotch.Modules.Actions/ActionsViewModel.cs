@@ -7,12 +7,12 @@ using WinNotch.Core.Interop;
 
 namespace WinNotch.Modules.Actions;
 
+/// <summary>
+/// Keeps the confirmation state for one pending action at a time; a new Ask replaces any
+/// earlier pending action.
+/// </summary>
 public sealed partial class ActionsViewModel : ObservableObject
 {
-    /// <summary>
-    /// Keeps the confirmation state for one pending action at a time; a new Ask replaces any
-    /// earlier pending action.
-    /// </summary>
     private readonly ActionsModule _module;
     private DateTime _deadline;
     private PowerAction? _pending;

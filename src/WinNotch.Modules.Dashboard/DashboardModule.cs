@@ -156,7 +156,7 @@ public sealed class DashboardModule : INotchModule, IModuleHeader, IWidgetProvid
         // A key like "media/player" splits into module "media" and widget "player"; the split is
         // capped at 2 so any further slashes stay in the widget id. Own widgets resolve to this
         // instance because the host list is not searched for it.
-        var module = parts[0] == Id ? (INotchModule?)this : _ctx!.Host.Modules.FirstOrDefault(m => m.Id == parts[0]);
+        var module = parts[0] == Id ? this : _ctx!.Host.Modules.FirstOrDefault(m => m.Id == parts[0]);
         if (module is null) return null;
         try
         {
@@ -181,8 +181,8 @@ public sealed class DashboardModule : INotchModule, IModuleHeader, IWidgetProvid
 
     internal void OpenModule(WidgetEntry e)
     {
-        var n = e.Key.Split('/')[0];
+        var id = e.Key.Split('/')[0];
         // Clicking the own clock does not navigate, since this module is already shown.
-        if (n != Id) _ctx!.Host.ShowModule(n);
+        if (id != Id) _ctx!.Host.ShowModule(id);
     }
 }
