@@ -5,7 +5,7 @@ using System.Windows.Media;
 namespace WinNotch.Modules.TimerStopwatch;
 
 /// <summary>
-/// Small ring marker that stands in for a missing name: a Euclidean rhythm of dots
+/// Small ring marker shown in place of an empty timer name: a Euclidean rhythm of dots
 /// (hits spread as evenly as possible over the steps), drawn in <see cref="Control.Foreground"/>.
 /// </summary>
 public sealed class EuclideanMarker : Control

@@ -327,7 +327,7 @@ public sealed partial class TimerViewModel : ObservableObject
 
         TimerCountText = _timers.ActiveCount == 0
             ? "Keine laufenden Timer"
-            : $"{_timers.ActiveCount} von 5";
+            : $"{_timers.ActiveCount} von {TimerEngine.MaxTimers}";
 
         // Input mode shows the saved default again instead of the last timer's action.
         var shown = SelectedTimer is not null && _timers.Get(SelectedTimer.Id) is { } selected
@@ -453,9 +453,9 @@ public sealed partial class TimerViewModel : ObservableObject
                 IsRunning = _stopwatches.IsRunning(sw.Id)
             });
         // At most three stopwatches; this only hides the button, and Add may still return null.
-        CanAddStopwatch = model.Count < 3;
+        CanAddStopwatch = model.Count < StopwatchEngine.MaxStopwatches;
 
-        var selected = _selectedStopwatchId is { } s2 ? _stopwatches.Get(s2) : null;
+        var selected = _selectedStopwatchId is { } selectedId ? _stopwatches.Get(selectedId) : null;
         StopwatchName = selected?.Name ?? "Stoppuhr";
         StopwatchRunning = selected is not null && _stopwatches.IsRunning(selected.Id);
 

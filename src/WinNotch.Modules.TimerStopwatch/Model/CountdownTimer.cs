@@ -3,7 +3,7 @@ using WinNotch.Core;
 
 namespace WinNotch.Modules.TimerStopwatch.Model
 {
-    /// <summary>FR-TMS-02 — a named or preset countdown timer.</summary>
+    /// <summary>A named or preset countdown timer.</summary>
     public sealed record CountdownTimer(
         Guid Id,
         string Name,

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace WinNotch.Modules.TimerStopwatch.Model
 {
-    /// <summary>FR-TMS-09 — a named stopwatch with its recorded laps.</summary>
+    /// <summary>A named stopwatch with its recorded laps.</summary>
     public sealed record NamedStopwatch(
         Guid Id,
         string Name,
@@ -11,7 +11,7 @@ namespace WinNotch.Modules.TimerStopwatch.Model
         DateTimeOffset? StartedUtc,
         IReadOnlyList<StopwatchLap> Laps);
 
-    /// <summary>FR-TMS-10 — a single lap recorded by a stopwatch.</summary>
+    /// <summary>A single lap recorded by a stopwatch.</summary>
     public sealed record StopwatchLap(
         int Number,
         TimeSpan LapTime,
